@@ -687,6 +687,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                             Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceWarning, string.Format("Pool License token value is updating to actual tokens consumption for all features to Bucket:{0}. Pool:{1}, Calculated:{2}", 
                                         bucketItem, unifiedLIC.CheckedoutLicenses, unifiedPoolChecked), "Warning");
                             unifiedLIC.CheckedoutLicenses = unifiedPoolChecked;
+                            licInfoLst[licInfoLst.FindIndex(item => { return item.Bucket == bucketItem && item.LicenseName == UNIFIED_POOL_LICENSE_NAME; })] = unifiedLIC;
                         }
                         // When the paired count differs from the pool client count, entries
                         // present in both lists (same start time, user and host) are removed from
@@ -751,7 +752,9 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceVerbose, "Enter", "VERBOSE");
 
                 List<LicenseUsageInfo> clientInfoList = null;
-                GetClientInfoList(server, bucket, null, ref clientInfoList, ref error);
+                List<LicenseInfo> licInfoLst = null;
+                GetLicInfoFromServerBucket(server, null, null, ref licInfoLst, ref error);
+                GetClientInfoList(server, bucket, licInfoLst, ref clientInfoList, ref error);
                 if (error == "")
                 {
                     total_users = clientInfoList.Count;
@@ -824,9 +827,8 @@ namespace BelneLia.SLM.SLMDashboardInfo
 
         /// <summary>
         /// The result is "days,expiredCount": whole days until the earliest expiry still on or
-        /// after today, plus how many dates fall before today. "Perpetual" does not parse, becomes
-        /// DateTime.MinValue, and so is counted as expired. If no date is on or after today, Min
-        /// throws and null is returned.
+        /// after today, plus how many dates fall before today. "Perpetual" does not parse and is
+        /// neither expired nor the earliest expiry. If no date is on or after today, days is empty.
         /// </summary>
         private string GetEarliestExpDays(List<LicenseInfo> licInfoLst)
         {
@@ -838,7 +840,10 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 List<DateTime> expLicLst = new List<DateTime>();
                 foreach (var licinfo in licInfoLst)
                 {
-                     DateTime.TryParse(licinfo.ExpiryDate, out DateTime expDate);
+                    if (!DateTime.TryParse(licinfo.ExpiryDate, out DateTime expDate))
+                    {
+                        continue;
+                    }
                     if (expDate >= DateTime.Today)
                     {
                         licLst.Add(expDate);
@@ -849,8 +854,8 @@ namespace BelneLia.SLM.SLMDashboardInfo
                     }
                 }
                 var expiredLicCount = expLicLst.Count;
-                TimeSpan timeSpan = licLst.Min() - DateTime.Now;
-                string result = string.Format("{0},{1}", timeSpan.Days.ToString(), expiredLicCount);
+                string earliestDays = licLst.Any() ? (licLst.Min() - DateTime.Now).Days.ToString() : "";
+                string result = string.Format("{0},{1}", earliestDays, expiredLicCount);
                 Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceVerbose, "Exit", "VERBOSE");
                 return result;
             }
@@ -1145,7 +1150,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 }
 
 
-                StringBuilder verstr = new StringBuilder();
+                StringBuilder verstr = new StringBuilder(1000);
                 nReturn = (uint)SLM.VLSgetVersions(UNIFIED_POOL_LICENSE_NAME, 1000, verstr, "");
                 // The buffer is split before the return code is checked. On failure the split
                 // result is simply unused.
