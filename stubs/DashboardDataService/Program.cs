@@ -28,6 +28,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.ServiceModel;
 using System.Text;
+using System.Threading;
 using BelneLia.SLM.SLMDashboardInfo;
 
 namespace DashboardDataService
@@ -66,7 +67,11 @@ namespace DashboardDataService
             int port = args.Length > 1 ? int.Parse(args[1]) : 57042;
             ServiceHost serviceHost = Start(args[0], port, args.Length > 2 ? args[2] : args[0]);
             Console.WriteLine("Dashboard data service stand-in at http://{0}:{1}/SLMUsageData/DashboardDataService/. Press Enter to stop.", args[0], port);
-            Console.ReadLine();
+            // With no console input (started in the background) it runs until it is ended.
+            if (Console.ReadLine() == null)
+            {
+                Thread.Sleep(Timeout.Infinite);
+            }
             serviceHost.Close();
         }
 
