@@ -628,6 +628,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                         // bucket, and then no pairing is attempted.
                         var unifiedClients = unifiedLIC.LicenseName != null ? unifiedLIC.ClientInfoList : null;
                         List<VLSClientInfo> unifiedProcessed = new List<VLSClientInfo>();
+                        List<VLSClientInfo> unifiedUnpaired = unifiedClients?.ToList();
                         foreach (var licenseInfo in unifiedBuckets)
                         {
                             if (licenseInfo.ClientInfoList == null || (licenseInfo.ClientInfoList != null && licenseInfo.ClientInfoList.Count == 0))
@@ -635,9 +636,9 @@ namespace BelneLia.SLM.SLMDashboardInfo
                                 continue;
                             }
 
-                            // Only pool clients whose shared id names this feature, or the default
-                            // sharing id, can be paired with this feature's clients.
-                            var clusterUserClients = unifiedClients?.FindAll(item => { return item.shared_id_name == licenseInfo.LicenseName || item.shared_id_name == "default-sharing-ID"; });
+                            // Only pool clients not yet paired whose shared id names this feature,
+                            // or the default sharing id, can be paired with this feature's clients.
+                            var clusterUserClients = unifiedUnpaired?.FindAll(item => { return item.shared_id_name == licenseInfo.LicenseName || item.shared_id_name == "default-sharing-ID"; });
 
                             foreach (var cInfo in licenseInfo.ClientInfoList)
                             {
@@ -670,6 +671,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                                             unfdLInfo.DisplayName = cInfo.x_display_name;
                                             clientInfoList.Add(unfdLInfo);
                                             clusterUserClients.RemoveAt(i);
+                                            unifiedUnpaired.Remove(unfdItem);
                                             unifiedProcessed.Add(unfdItem);
                                             unifiedPoolChecked = unifiedPoolChecked + lInfo.Tokens;
                                             break;
@@ -691,7 +693,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                         }
                         // When the paired count differs from the pool client count, entries
                         // present in both lists (same start time, user and host) are removed from
-                        // the larger one. Whatever is left is logged as unmatched.
+                        // a copy of the larger one. Whatever is left is logged as unmatched.
                         if(unifiedClients != null && unifiedProcessed.Count != unifiedClients.Count)
                         {
                             Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceWarning, string.Format("Pool Items count mismatched for Bucket:{0}. Processed:{1}, Listed:{2}",
@@ -700,7 +702,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                             List<VLSClientInfo> small = null;
                             if (unifiedClients.Count > unifiedProcessed.Count)
                             {
-                                large = unifiedClients;
+                                large = new List<VLSClientInfo>(unifiedClients);
                                 small = unifiedProcessed;
                             }
                             else
@@ -942,11 +944,12 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 {
                     XmlRootAttribute xRoot = new XmlRootAttribute();
                     xRoot.ElementName = "LicenseInfos";
+                    string earliestExpDays = GetEarliestExpDays(licInfoLst);
                     LicenseInfos slmLicenseInfos = new LicenseInfos
                     {
                         Server = server,
-                        EarliestExpDays = GetEarliestExpDays(licInfoLst).Split(',')[0],
-                        ExpiredLicenses = GetEarliestExpDays(licInfoLst).Split(',')[1],
+                        EarliestExpDays = earliestExpDays.Split(',')[0],
+                        ExpiredLicenses = earliestExpDays.Split(',')[1],
                         LicenseInfo = licInfoLst
                     };
                     XmlSerializer serializer = new XmlSerializer(typeof(LicenseInfos), xRoot);
@@ -1347,6 +1350,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
 
             error = "";
             bool isSvcUp = false;
+            DashboardDataServiceClient client = null;
             
             try
             {
@@ -1369,7 +1373,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 }
                
                 EndpointAddress endPointAddr = new EndpointAddress(endPoint);
-                DashboardDataServiceClient client = new DashboardDataServiceClient(binding, endPointAddr);
+                client = new DashboardDataServiceClient(binding, endPointAddr);
                 string svcResult = client.GetStatus();
                 client.Close();
                 // GetStatus returns a compressed string that must be decompressed before it is
@@ -1411,6 +1415,10 @@ namespace BelneLia.SLM.SLMDashboardInfo
             }
             finally
             {
+                if (client != null && client.State != CommunicationState.Closed)
+                {
+                    client.Abort();
+                }
                 Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceVerbose, "Exit", "VERBOSE");
             }
         }
