@@ -271,7 +271,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                                 if (!buckets.Contains(version))
                                     buckets.Add(version);
                             }
-                            else if (nReturn == 10)
+                            else if (nReturn == SentinelErrorMessage.VLS_NO_MORE_FEATURES)
                             {//tex - loop condition is bit messy, did this to exit loop with no error
                                 break;
                             }
@@ -506,7 +506,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                             licInfoLst.Add(lInfo);
                         }
                     }
-                    else if (nReturn == 10)
+                    else if (nReturn == SentinelErrorMessage.VLS_NO_MORE_FEATURES)
                     {//tex - loop condition is bit messy, did this to exit loop with no error
                         break;
                     }
@@ -600,7 +600,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                             clientInfos.Add(cInfo);
                             loop++;
                         }
-                        else if (nReturn == 9)
+                        else if (nReturn == SentinelErrorMessage.VLS_NO_MORE_CLIENTS)
                         {//tex - loop condition is bit messy, did this to exit loop with no error
                             break;
                         }
@@ -802,7 +802,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                         clientInfoList.Add(lInfo);
                         loop++;
                     }
-                    else if (nReturn == 9)
+                    else if (nReturn == SentinelErrorMessage.VLS_NO_MORE_CLIENTS)
                     {//tex - loop condition is bit messy, did this to exit loop with no error
                         break;
                     }
@@ -910,7 +910,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
 
                         licInfoLst.Add(lInfo);
                     }
-                    else if (nReturn == 10)
+                    else if (nReturn == SentinelErrorMessage.VLS_NO_MORE_FEATURES)
                     {//tex - loop condition is bit messy, did this to exit loop with no error
                         break;
                     }
