@@ -228,16 +228,16 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 int inx = 0;
                 string version;
                 string defBktName = "Default";
-                uint nReturn = (uint)SLM.VLSsetContactServer(server);
+                int nReturn = SLM.VLSsetContactServer(server);
                 if (nReturn != 0)
                 {
-                    error = SentinelErrorMsg.GetErrorMessage((int)nReturn);
+                    error = SentinelErrorMsg.GetErrorMessage(nReturn);
                 }
                 else
                 {
                     StringBuilder verstr = new StringBuilder(100);
                     StringBuilder statusStr = new StringBuilder(100);
-                    nReturn = (uint)SLM.VLSgetVersions(UNIFIED_POOL_LICENSE_NAME, 100, verstr, statusStr.ToString());
+                    nReturn = SLM.VLSgetVersions(UNIFIED_POOL_LICENSE_NAME, 100, verstr, statusStr.ToString());
                     if (nReturn == 0)
                     {
                         // The version list is space separated, and empty pieces from repeated
@@ -257,7 +257,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                         {
                             VLSFeatureInfo fInfo = new VLSFeatureInfo();
                             fInfo.structSz = Marshal.SizeOf(fInfo);
-                            nReturn = (uint)SLM.VLSgetFeatureInfo(null, null, inx++, "", ref fInfo);
+                            nReturn = SLM.VLSgetFeatureInfo(null, null, inx++, "", ref fInfo);
                             if (nReturn == 0)
                             {
                                 version = fInfo.version;
@@ -277,7 +277,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                             }
                             else
                             {
-                                error = SentinelErrorMsg.GetErrorMessage((int)nReturn);
+                                error = SentinelErrorMsg.GetErrorMessage(nReturn);
                             }
                         }
                     }
@@ -875,10 +875,10 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceVerbose, "Enter", "VERBOSE");
                 Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceInfo, "server:" + server, "INFO");
                 Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceInfo, "bucket:" + bucket, "INFO");
-                uint nReturn = (uint)SLM.VLSsetContactServer(server);
+                int nReturn = SLM.VLSsetContactServer(server);
                 if (nReturn != 0)
                 {
-                    error = SentinelErrorMsg.GetErrorMessage((int)nReturn);
+                    error = SentinelErrorMsg.GetErrorMessage(nReturn);
                     Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceError, "Sentinel Error:" + error, "ERROR");
                     return;
                 }
@@ -891,7 +891,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 {
                     VLSFeatureInfo fInfo = new VLSFeatureInfo();
                     fInfo.structSz = Marshal.SizeOf(fInfo);
-                    nReturn = (uint)SLM.VLSgetFeatureInfo(null, null, inx++, "", ref fInfo);
+                    nReturn = SLM.VLSgetFeatureInfo(null, null, inx++, "", ref fInfo);
                     if (nReturn == 0)
                     {
                         LicenseInfo lInfo = new LicenseInfo();
@@ -916,7 +916,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                     }
                     else
                     {
-                        error = SentinelErrorMsg.GetErrorMessage((int)nReturn);
+                        error = SentinelErrorMsg.GetErrorMessage(nReturn);
                     }
                 }
 
@@ -973,10 +973,10 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceVerbose, "Enter", "VERBOSE");
                 // "no_net" sets the library to its standalone mode, so license data can be handled
                 // without contacting a server.
-                uint nReturn = (uint)SLM.VLSsetContactServer("no_net");
+                int nReturn = SLM.VLSsetContactServer("no_net");
                 if (nReturn != 0)
                 {
-                    error = SentinelErrorMsg.GetErrorMessage((int)nReturn);
+                    error = SentinelErrorMsg.GetErrorMessage(nReturn);
                     return;
                 }
                 foreach (var licinfo in licInfoLst)
@@ -1012,10 +1012,10 @@ namespace BelneLia.SLM.SLMDashboardInfo
             try
             {
                 Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceVerbose, "Enter", "VERBOSE");
-                uint nReturn = (uint)SLM.VLSsetContactServer("no_net");
+                int nReturn = SLM.VLSsetContactServer("no_net");
                 if (nReturn != 0)
                 {
-                    error = SentinelErrorMsg.GetErrorMessage((int)nReturn);
+                    error = SentinelErrorMsg.GetErrorMessage(nReturn);
                     return;
                 }
                 foreach (var licinfo in licInfoLst)
@@ -1058,10 +1058,10 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 LicenseSummaryInfo licInfo = null;
                 SlmLicenseDecoder decoder = new SlmLicenseDecoder();
 
-                uint nReturn = (uint)SLM.VLSsetContactServer("no_net");
+                int nReturn = SLM.VLSsetContactServer("no_net");
                 if (nReturn != 0)
                 {
-                    error = SentinelErrorMsg.GetErrorMessage((int)nReturn);
+                    error = SentinelErrorMsg.GetErrorMessage(nReturn);
                     return;
                 }
 
@@ -1142,11 +1142,11 @@ namespace BelneLia.SLM.SLMDashboardInfo
                     Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceError, error, "ERROR");
                     return;
                 }
-                uint nReturn = (uint)SLM.VLSsetContactServer(serverName);
+                int nReturn = SLM.VLSsetContactServer(serverName);
                 if (nReturn != 0)
                 {
                     serverStatus = ServerStatus.SLMSvcDown;
-                    error = SentinelErrorMsg.GetErrorMessage((int)nReturn);
+                    error = SentinelErrorMsg.GetErrorMessage(nReturn);
                     Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceError, "ServerStatus.SLMSvcDown", "ERROR");
                     Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceError, error, "ERROR");
                     return;
@@ -1154,7 +1154,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
 
 
                 StringBuilder verstr = new StringBuilder(1000);
-                nReturn = (uint)SLM.VLSgetVersions(UNIFIED_POOL_LICENSE_NAME, 1000, verstr, "");
+                nReturn = SLM.VLSgetVersions(UNIFIED_POOL_LICENSE_NAME, 1000, verstr, "");
                 // The buffer is split before the return code is checked. On failure the split
                 // result is simply unused.
                 string[] versions = verstr.ToString().Split(' ');
@@ -1162,7 +1162,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 if (nReturn != 0)
                 {
                     serverStatus = ServerStatus.SLMSvcDown;
-                    error = SentinelErrorMsg.GetErrorMessage((int)nReturn);
+                    error = SentinelErrorMsg.GetErrorMessage(nReturn);
                     Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceError, "ServerStatus.SLMSvcDown", "ERROR");
                     Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceError, error, "ERROR");
                     return;
@@ -1172,7 +1172,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                     VLSFeatureInfo fInfo = new VLSFeatureInfo();
                     fInfo.structSz = Marshal.SizeOf(fInfo);
 
-                    nReturn = (uint)SLM.VLSgetFeatureInfo(UNIFIED_POOL_LICENSE_NAME, "", 0, "", ref fInfo);
+                    nReturn = SLM.VLSgetFeatureInfo(UNIFIED_POOL_LICENSE_NAME, "", 0, "", ref fInfo);
                     // The pool feature is tried first with no version. If that fails, each version
                     // from VLSgetVersions is tried until one answers. The status below reflects
                     // the last attempt.
@@ -1180,7 +1180,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                     {
                         foreach (var bucket in versions)
                         {
-                            nReturn = (uint)SLM.VLSgetFeatureInfo(UNIFIED_POOL_LICENSE_NAME, bucket, 0, "", ref fInfo);
+                            nReturn = SLM.VLSgetFeatureInfo(UNIFIED_POOL_LICENSE_NAME, bucket, 0, "", ref fInfo);
                             if(nReturn == 0)
                             {
                                 break;
@@ -1191,7 +1191,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                     if (nReturn != 0)
                     {
                         serverStatus = ServerStatus.SLMSvcDown;
-                        error = SentinelErrorMsg.GetErrorMessage((int)nReturn);
+                        error = SentinelErrorMsg.GetErrorMessage(nReturn);
                         Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceError, "ServerStatus.SLMSvcDown", "ERROR");
                         Trace.WriteLineIf(LicenseTraceListener.TraceSwitch.TraceError, error, "ERROR");
                         return;
