@@ -139,11 +139,11 @@ namespace BelneLia.SLM.SLMDashboardInfo
             // and stamp every piece again.
             base.Write(System.DateTime.Now.ToString());
             base.Write(" ");
-            // Ticks are 100-nanosecond units, so dividing by 10000 gives milliseconds since year
-            // 1; for example, 12,345,678 ticks give 1234. DateTime.Now is read again here, so this
-            // stamp can differ slightly from the one above.
-            long microSeconds = DateTime.Now.Ticks / 10000;
-            base.Write(microSeconds.ToString());
+            // Ticks are 100-nanosecond units, so dividing by TicksPerMillisecond (10000) gives
+            // milliseconds since year 1; for example, 12,345,678 ticks give 1234. DateTime.Now is
+            // read again here, so this stamp can differ slightly from the one above.
+            long milliSeconds = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+            base.Write(milliSeconds.ToString());
             base.Write(" ");
             base.Write(message + this.getPreambleMessage());
         }
@@ -156,9 +156,9 @@ namespace BelneLia.SLM.SLMDashboardInfo
         {
             base.Write(System.DateTime.Now.ToString());
             base.Write(" ");
-            // Ticks divided by 10000 give milliseconds, the same as in Write.
-            long microSeconds = DateTime.Now.Ticks / 10000;
-            base.Write(microSeconds.ToString());
+            // Ticks divided by TicksPerMillisecond give milliseconds, the same as in Write.
+            long milliSeconds = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+            base.Write(milliSeconds.ToString());
             base.Write(" ");
             base.WriteLine(message + this.getPreambleMessage());
         }
@@ -167,7 +167,6 @@ namespace BelneLia.SLM.SLMDashboardInfo
         {
             StringBuilder messageBuilder = new StringBuilder();
             StackTrace st = new StackTrace(true);
-            string indent = "";
             for (int frameCount = 0; frameCount < st.FrameCount; frameCount++)
             {
                 StackFrame sf = st.GetFrame(frameCount);
@@ -177,7 +176,6 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 messageBuilder.Append(sf.GetFileName());
                 messageBuilder.Append(" Line Number: ");
                 messageBuilder.Append(sf.GetFileLineNumber());
-                indent += "  ";
             }
 
 
