@@ -486,10 +486,10 @@ namespace BelneLia.SLM.SLMDashboardInfo
                                 // commuted, shares 4, numLics 5 and commNum 3 give remKeys 8. That
                                 // is 2 full blocks and no remainder, so 2 * 5 + 2 * 3 = 16 tokens.
                                 int remKeys = (fInfo.lic_from_free_pool + fInfo.lic_from_resv) - fInfo.commuted_keys;
-                                int Count = remKeys % vendorMaxShares;
-                                int commBlockCount = remKeys / vendorMaxShares;
-                                if (Count >= 1) commBlockCount++;
-                                TokensinUse = commBlockCount * numLics + fInfo.commuted_keys * commNum;
+                                int remainderKeys = remKeys % vendorMaxShares;
+                                int blockCount = remKeys / vendorMaxShares;
+                                if (remainderKeys >= 1) blockCount++;
+                                TokensinUse = blockCount * numLics + fInfo.commuted_keys * commNum;
                                 lInfo.TokensCommuted = fInfo.commuted_keys * commNum;
                             }
                             else
@@ -623,13 +623,13 @@ namespace BelneLia.SLM.SLMDashboardInfo
                     {
                         int unifiedPoolChecked = 0;
                         var unifiedLIC = bucketGroup.Find(item => { return item.LicenseName == UNIFIED_POOL_LICENSE_NAME; });
-                        var unifiedBuckets = bucketGroup.FindAll(item => { return item.LicenseName != UNIFIED_POOL_LICENSE_NAME; });
+                        var nonPoolFeatures = bucketGroup.FindAll(item => { return item.LicenseName != UNIFIED_POOL_LICENSE_NAME; });
                         // A LicenseName of null is taken to mean there is no pool entry in this
                         // bucket, and then no pairing is attempted.
                         var unifiedClients = unifiedLIC.LicenseName != null ? unifiedLIC.ClientInfoList : null;
                         List<VLSClientInfo> unifiedProcessed = new List<VLSClientInfo>();
                         List<VLSClientInfo> unifiedUnpaired = unifiedClients?.ToList();
-                        foreach (var licenseInfo in unifiedBuckets)
+                        foreach (var licenseInfo in nonPoolFeatures)
                         {
                             if (licenseInfo.ClientInfoList == null || (licenseInfo.ClientInfoList != null && licenseInfo.ClientInfoList.Count == 0))
                             {
@@ -823,8 +823,8 @@ namespace BelneLia.SLM.SLMDashboardInfo
         private static DateTime GetLocalTimeFromTimeT(string time_t)
         {
             long secs = long.Parse(time_t);
-            DateTime expire = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            return expire.AddSeconds(secs).ToLocalTime();
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            return epoch.AddSeconds(secs).ToLocalTime();
         }
 
         /// <summary>
