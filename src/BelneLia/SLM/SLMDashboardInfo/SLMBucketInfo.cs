@@ -1134,7 +1134,7 @@ namespace BelneLia.SLM.SLMDashboardInfo
                 // If the first address the name resolves to is the loopback address, the server is
                 // reported offline. An unknown host makes GetHostAddresses throw, which lands in
                 // the catch and reports an invalid host name.
-                if(Dns.GetHostAddresses(serverName)[0].ToString() == System.Net.IPAddress.Parse("127.0.0.1").ToString())
+                if(Dns.GetHostAddresses(serverName)[0].ToString() == IPAddress.Loopback.ToString())
                 {
                     serverStatus = ServerStatus.ServerOffline;
                     error = "The server " + serverName + " is offline.";
